@@ -1,0 +1,2 @@
+AppKit.NSApplication.Init ();
+AppKit.NSApplication.Main (args);
