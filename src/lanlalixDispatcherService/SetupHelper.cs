@@ -1,6 +1,6 @@
 using System;
 using syroTra;
-using BRABENIA.App;
+using static BRABENIA.App;
 
 namespace lanlalixDispatcherService
 {

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using BRABENIA.App;
+using static BRABENIA.App;
 
 namespace syroTra
 {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
-using BRABENIA.App;
+using static BRABENIA.App;
 
 namespace syroTra
 {

@@ -1,7 +1,6 @@
 using System;
 using AppKit;
 using ixratia;
-using ixratia.Resources.Language;
 using ProviderSystem;
 using Foundation;
 
@@ -11,6 +10,7 @@ namespace syroTra
     {
         public void ExitApplication()
         {
+            BRABENIA.App.Exit();
         }
 
         public AskForAccessResult UiAskForAccess(string appName, bool showAlwayAllow)
