@@ -337,7 +337,7 @@ namespace lanlalixDispatcherService
             try
             {
 
-                Uri dataUri = new Uri( "https://downloads.example/cert/c.dat" );
+                Uri dataUri = new Uri( syroTra.ParameterManager.GetTlsCertUrl() );
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(dataUri);
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;

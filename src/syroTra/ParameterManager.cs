@@ -69,6 +69,11 @@ namespace syroTra
         /// this default.
         /// </summary>
         public const int REG_ENT_TLS_CERT_CHECK_FOR_NEW_DEF = 3600;
+        /// <summary>
+        /// Where the update thread downloads the certificate transfer file from.
+        /// </summary>
+        public const string REG_ENT_TLS_CERT_URL = "TlsCertUrl";
+        public const string REG_ENT_TLS_CERT_URL_DEF = "https://downloads.example/cert/c.dat";
 
 
         /// <summary>
@@ -173,6 +178,11 @@ namespace syroTra
         public static int GetTlsCertCheckForNew()
         {
             return GetParamInt(StorageType.System, REG_ENT_TLS_CERT_CHECK_FOR_NEW, REG_ENT_TLS_CERT_CHECK_FOR_NEW_DEF);
+        }
+
+        public static string GetTlsCertUrl()
+        {
+            return GetParam(StorageType.System, REG_ENT_TLS_CERT_URL, REG_ENT_TLS_CERT_URL_DEF);
         }
 
         public static string GetLanlalixDataDir()
