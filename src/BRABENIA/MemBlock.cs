@@ -449,14 +449,14 @@ namespace BRABENIA
                     break;
                 }
             }
+            int newSize = Length - idx;
             if (idx < Length && idx != 0)
             {
-                int newSize = Length - idx;
                 byte[] tmp = m_aData;
                 m_aData = new byte[newSize];
                 Array.Copy(tmp, idx, m_aData, 0, newSize);
             }
-            return Length - idx;
+            return newSize;
         }
 
         /// <summary>

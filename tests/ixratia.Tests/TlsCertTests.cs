@@ -1,0 +1,55 @@
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using lanlalixDispatcherService;
+using syroTra;
+using Xunit;
+
+namespace ixratia.Tests
+{
+    public class TlsCertTests
+    {
+        public TlsCertTests()
+        {
+            TheProgram.Start();
+        }
+
+        private static void WaitForCheckStatus(HttpsTlsCertificateManager.TlsCertStatus status)
+        {
+            TheProgram.WaitFor(() =>
+            {
+                try
+                {
+                    return ParameterManager.TlsCertLastCheckStatus == (int)status;
+                }
+                catch (System.FormatException)
+                {
+                    return false;   // read while the update thread writes it
+                }
+            }, "TlsCertLastCheckStatus " + status);
+        }
+
+        [Fact]
+        public void UpdateThreadTakesANewCertificateAndRefusesACorruptOne()
+        {
+            X509Certificate2 newCert;
+            TheProgram.TransferFile = TheProgram.MakeTransferFile(out newCert);
+            try
+            {
+                WaitForCheckStatus(HttpsTlsCertificateManager.TlsCertStatus.OK);
+                Assert.Equal("ok", ParameterManager.TlsCertLastCheckStatusInfo);
+                Assert.Equal(newCert.Thumbprint, TheProgram.ServedCertificate().Thumbprint);
+                Assert.Equal(TheProgram.TransferFile, File.ReadAllBytes(HttpsTlsCertificateManager.Instance.TlsCertificateFilePath));
+
+                TheProgram.TransferFile = Encoding.ASCII.GetBytes("no transfer file");
+                WaitForCheckStatus(HttpsTlsCertificateManager.TlsCertStatus.ErrorSetup);
+            }
+            finally
+            {
+                TheProgram.TransferFile = TheProgram.StartTransferFile;
+                WaitForCheckStatus(HttpsTlsCertificateManager.TlsCertStatus.OK);
+                TheProgram.TransferFile = null;
+            }
+        }
+    }
+}
