@@ -54,6 +54,15 @@ namespace ixratia.Tests
         }
 
         [Fact]
+        public void RegistryProviderAnswersDefaultsWhereThereIsNoRegistry()
+        {
+            RegistryParameterStorageProvider provider = new RegistryParameterStorageProvider();
+            Assert.Equal("x", provider.GetParam(ParameterManager.StorageType.System, "LangID", "x"));
+            Assert.Equal(3, provider.GetParamInt(ParameterManager.StorageType.Private, "LogLevel", 3));
+            Assert.False(provider.SetParam(ParameterManager.StorageType.System, "LangID", "en"));
+        }
+
+        [Fact]
         public void LanguagesComeFromTheShippedFilesWithTheirFallbacks()
         {
             LanguageObj active = LanlalixLanguageManager.GetActiveLangObj();
