@@ -251,7 +251,7 @@ namespace lanlalixDispatcherService
                             try {
                                 BRABENIA.App.Log.Debug("try to use cert file...");
                                 // On failure SetupTlsCert clears the cached certificate, so
-                                // subscribers below are notified with null.
+                                // subscribers below are only notified on success.
                                 SetupTlsCert();
                                 
                                 BRABENIA.App.Log.Debug("cert file is ok!");
@@ -267,16 +267,18 @@ namespace lanlalixDispatcherService
                             }
 
                             // notify all
-                            try {
-                                BRABENIA.App.Log.Debug("notifying all components that cert has changed...");
-                                // Subscribers run on this background thread; an exception in one
-                                // stops later ones and is only logged.
-                                HttpsSslCertificateChanged?.Invoke(_x509Certificate);
-                                BRABENIA.App.Log.Debug("ok, all components notified!");
-                            } catch (Exception ex) {
-                                //  error -> leave as it is...
-                                BRABENIA.App.Log.Warning("## Warning: Exception while notifying comonents");
-                                BRABENIA.App.Log.Warning("## ex: "+ex.Message);
+                            if (tlsCertStatus == TlsCertStatus.OK) {
+                                try {
+                                    BRABENIA.App.Log.Debug("notifying all components that cert has changed...");
+                                    // Subscribers run on this background thread; an exception in one
+                                    // stops later ones and is only logged.
+                                    HttpsSslCertificateChanged?.Invoke(_x509Certificate);
+                                    BRABENIA.App.Log.Debug("ok, all components notified!");
+                                } catch (Exception ex) {
+                                    //  error -> leave as it is...
+                                    BRABENIA.App.Log.Warning("## Warning: Exception while notifying comonents");
+                                    BRABENIA.App.Log.Warning("## ex: "+ex.Message);
+                                }
                             }
                         }
                         else {

@@ -43,6 +43,7 @@ namespace ixratia.Tests
 
                 TheProgram.TransferFile = Encoding.ASCII.GetBytes("no transfer file");
                 WaitForCheckStatus(HttpsTlsCertificateManager.TlsCertStatus.ErrorSetup);
+                Assert.Equal(newCert.Thumbprint, TheProgram.ServedCertificate().Thumbprint);
             }
             finally
             {
