@@ -243,7 +243,8 @@ namespace lanlalixDispatcherService
 
                             BRABENIA.App.Log.Debug("write cert file...");
                             // The file is written before it is validated, so an invalid download
-                            // replaces the previous file on disk.
+                            // is replaced by the last working file below.
+                            BRABENIA.MemBlock lastCertFileData = _localCertFileDataRaw;
                             File.WriteAllBytes(TlsCertificateFilePath, certTransferFileData.Data);
                             BRABENIA.App.Log.Debug("cert file successfully written!");
 
@@ -264,6 +265,9 @@ namespace lanlalixDispatcherService
                                 BRABENIA.App.Log.Warning("## ex: "+ex.Message);
                                 tlsCertStatus           = TlsCertStatus.ErrorSetup;
                                 tlsCertStatusInfo       = "error setting up certificate";
+                                if (lastCertFileData.Length != 0) {
+                                    File.WriteAllBytes(TlsCertificateFilePath, lastCertFileData.Data);
+                                }
                             }
 
                             // notify all

@@ -33,17 +33,18 @@ namespace ixratia.Tests
         public void UpdateThreadTakesANewCertificateAndRefusesACorruptOne()
         {
             X509Certificate2 newCert;
-            TheProgram.TransferFile = TheProgram.MakeTransferFile(out newCert);
+            byte[] newFile = TheProgram.TransferFile = TheProgram.MakeTransferFile(out newCert);
             try
             {
                 WaitForCheckStatus(HttpsTlsCertificateManager.TlsCertStatus.OK);
                 Assert.Equal("ok", ParameterManager.TlsCertLastCheckStatusInfo);
                 Assert.Equal(newCert.Thumbprint, TheProgram.ServedCertificate().Thumbprint);
-                Assert.Equal(TheProgram.TransferFile, File.ReadAllBytes(HttpsTlsCertificateManager.Instance.TlsCertificateFilePath));
+                Assert.Equal(newFile, File.ReadAllBytes(HttpsTlsCertificateManager.Instance.TlsCertificateFilePath));
 
                 TheProgram.TransferFile = Encoding.ASCII.GetBytes("no transfer file");
                 WaitForCheckStatus(HttpsTlsCertificateManager.TlsCertStatus.ErrorSetup);
                 Assert.Equal(newCert.Thumbprint, TheProgram.ServedCertificate().Thumbprint);
+                Assert.Equal(newFile, File.ReadAllBytes(HttpsTlsCertificateManager.Instance.TlsCertificateFilePath));
             }
             finally
             {
