@@ -84,8 +84,8 @@ namespace syroTra
         }
 
         /// <summary>
-        /// Quoted values become strings, anything else must parse as int; a bad number throws and
-        /// leaves the cache partly filled and marked unloaded.
+        /// Quoted values become strings, anything else must parse as int; a line with a bad number
+        /// is logged and skipped.
         /// </summary>
         public void ReadIniFile()
         {
@@ -116,9 +116,10 @@ namespace syroTra
                                 valueObj._strValue = value.Remove(value.Length-1, 1);
                             }
                         }
-                        else 
+                        else if (!int.TryParse(value, out valueObj._numValue))
                         {
-                            valueObj._numValue = int.Parse(value);
+                            Log.Error( $"#Error reading tag={parts[0].Trim()}, in{_filePath}" );
+                            continue;
                         }
 
 

@@ -50,7 +50,9 @@ namespace ixratia.Tests
             File.WriteAllText(file, "first=1\nbad=one\nlast=3\n");
             IniFileParameterStorageProvider broken = new IniFileParameterStorageProvider(file);
             Assert.Equal(1, broken.GetParamInt(ParameterManager.StorageType.System, "first", 0));
-            Assert.Equal(0, broken.GetParamInt(ParameterManager.StorageType.System, "last", 0));
+            Assert.Equal(3, broken.GetParamInt(ParameterManager.StorageType.System, "last", 0));
+            Assert.True(broken.SetParamInt(ParameterManager.StorageType.System, "first", 2));
+            Assert.Equal(3, new IniFileParameterStorageProvider(file).GetParamInt(ParameterManager.StorageType.System, "last", 0));
         }
 
         [Fact]
