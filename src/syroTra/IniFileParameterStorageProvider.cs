@@ -101,7 +101,7 @@ namespace syroTra
                         continue;
                     }
 
-                    string[] parts = workLine.Split( new string[] { KEY_VALUE_SEPARATOR }, StringSplitOptions.None );
+                    string[] parts = workLine.Split( new string[] { KEY_VALUE_SEPARATOR }, 2, StringSplitOptions.None );
                     if (parts.Length == 2)
                     {
                         ValueObj    valueObj    = new ValueObj();

@@ -44,8 +44,9 @@ namespace ixratia.Tests
             Assert.Equal(42, provider.GetParamInt(ParameterManager.StorageType.System, "COUNT", 0));
             Assert.Equal(5, provider.GetParamInt(ParameterManager.StorageType.System, "[section]", 5));
 
-            Assert.True(provider.SetParam(ParameterManager.StorageType.System, "Other", "x"));
+            Assert.True(provider.SetParam(ParameterManager.StorageType.System, "Other", "a=b"));
             Assert.Equal(42, new IniFileParameterStorageProvider(file).GetParamInt(ParameterManager.StorageType.System, "count", 0));
+            Assert.Equal("a=b", new IniFileParameterStorageProvider(file).GetParam(ParameterManager.StorageType.System, "other", ""));
 
             File.WriteAllText(file, "first=1\nbad=one\nlast=3\n");
             IniFileParameterStorageProvider broken = new IniFileParameterStorageProvider(file);
