@@ -60,8 +60,10 @@ namespace syroTra
                     });
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                BRABENIA.App.Log.Error("#Error showing the access dialog: " + ex.Message);
+                return resAccess;
             }
             // wait for alert box result
             do
