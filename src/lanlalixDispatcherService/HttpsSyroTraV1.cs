@@ -58,7 +58,7 @@ namespace lanlalixDispatcherService
         {
             _endThreads = true;
             _listener.Stop();
-            _serverThread.Abort();
+            _serverThread.Join();
             Thread.Sleep(1000);
         }
 
