@@ -144,7 +144,7 @@ namespace lanlalixDispatcherService
                 HttpSyroTraRequest httpReq = new HttpSyroTraRequest()
                 {
                     _url = context.Request.RawUrl,
-                    _requestData = "",
+                    _requestData = data,
                     _context = context
                 };
 
