@@ -50,6 +50,11 @@ namespace lanlalixDispatcherService
 
         public void Start()
         {
+            // Setup has already started the listener through Initialize.
+            if (_serverThread != null && _serverThread.IsAlive)
+            {
+                return;
+            }
             _serverThread = new Thread(this.Listen);
             _serverThread.Start();
         }

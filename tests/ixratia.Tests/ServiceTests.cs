@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using lanlalixDispatcherService;
 using Newtonsoft.Json.Linq;
 using syroTra;
 using Xunit;
@@ -44,6 +45,23 @@ namespace ixratia.Tests
             Assert.Equal(200, (int)response.StatusCode);
             Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal("600", response.Headers.GetValues("Access-Control-Max-Age").Single());
+        }
+
+        [Fact]
+        public async Task HttpListenerServerHandsOnTheBodyAndStops()
+        {
+            uint port = (uint)TheProgram.FreePort();
+            IHttpsServer server = new HttpsSyroTraV1();
+            server.Setup(port, (uint)TheProgram.FreePort(), new HttpRequestHandler());
+            TheProgram.WaitFor(() => server.IsStarted(false), "the listener");
+            server.Start();
+
+            HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(5) };
+            HttpResponseMessage response = await client.PostAsync($"http://127.0.0.1:{port}/ecs.system", new StringContent("{\"COMMAND\":\"VERSION\"}"));
+            Assert.Equal("1.7.1.0", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["version"]);
+
+            server.Stop();
+            await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync($"http://127.0.0.1:{port}/ecs.system"));
         }
 
         [Fact]

@@ -88,13 +88,18 @@ namespace ixratia.Tests
             return served;
         }
 
-        private static int StartDownloadServer()
+        public static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
 
+        private static int StartDownloadServer()
+        {
+            int port = FreePort();
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
