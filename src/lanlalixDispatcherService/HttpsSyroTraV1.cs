@@ -174,8 +174,16 @@ namespace lanlalixDispatcherService
 			    App.Log.Error("#Error in SimpleHTTPServer.Process (0)");
                 App.Log.Error(" ex: " + ex.Message);
                 App.Log.Error(" st: " + ex.StackTrace);
-                context.Response.StatusCode = 500;
-                context.Response.AddHeader("Access-Control-Allow-Origin", "*");
+                try
+                {
+                    context.Response.StatusCode = 500;
+                    context.Response.AddHeader("Access-Control-Allow-Origin", "*");
+                }
+                catch (Exception exResponse)
+                {
+                    // the headers may already be sent, e.g. when the client left during the write
+                    App.Log.Error(" response: " + exResponse.Message);
+                }
             }
             App.Log.Info(string.Format("http status: {0}", context.Response.StatusCode));
             App.Log.Info("-------------------------------------------------------");
