@@ -86,7 +86,7 @@ namespace syroTra
 
         public string ProcessRequest(string uri, string dataIn)
         {
-            return RequestManager.ProcessExec(uri, "");
+            return RequestManager.ProcessExec(uri, dataIn);
         }
     }
 }

@@ -150,7 +150,7 @@ namespace ixratia.Tests
 
             Assert.Equal(ParameterManager.REG_ENT_TID_MODE_DEF, service.GetConfig().Tid);
             Assert.Equal(SyroTraConfigData.ESystrayStatus.SystrayAlways, service.GetConfig().SystrayStatus);
-            Assert.Equal("1.7.1.0", (string)JObject.Parse(service.ProcessRequest("/ecs.system?COMMAND=VERSION", ""))["version"]);
+            Assert.Equal("1.7.1.0", (string)JObject.Parse(service.ProcessRequest("/ecs.system", "{\"COMMAND\":\"VERSION\"}"))["version"]);
         }
 
         [Fact]
