@@ -32,6 +32,7 @@ namespace NetCoreServer
     {
         public string Method { get; internal set; }
         public string Url { get; internal set; }
+        public string Body { get; internal set; }
     }
 
     public class HttpResponse
@@ -267,8 +268,8 @@ namespace NetCoreServer
         }
 
         /// <summary>
-        /// Reads the request line, the headers and the body (which no caller reads); false once the
-        /// connection is at its end or the request can't be read.
+        /// Reads the request line, the headers and the body; false once the connection is at its
+        /// end or the request can't be read.
         /// </summary>
         private bool ReadRequest(BufferedStream input)
         {
@@ -302,7 +303,9 @@ namespace NetCoreServer
                     return false;
                 }
             }
-            input.ReadExactly(new byte[contentLength]);
+            byte[] body = new byte[contentLength];
+            input.ReadExactly(body);
+            request.Body = Encoding.UTF8.GetString(body);
 
             OnReceivedRequest(request);
             return true;

@@ -367,7 +367,7 @@ namespace lanlalixDispatcherService
                     HttpSyroTraRequest httpReq = new HttpSyroTraRequest()
                     {
                         _url = request.Url,
-                        _requestData = "",
+                        _requestData = request.Body,
                         _isHttps = isHttps,
                         _context = null
                     };

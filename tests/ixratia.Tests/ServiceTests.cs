@@ -29,6 +29,9 @@ namespace ixratia.Tests
             JObject answer = JObject.Parse(await response.Content.ReadAsStringAsync());
             Assert.Equal(0, (int)answer["status"]);
             Assert.Equal("1.7.1.0", (string)answer["version"]);
+
+            response = await new HttpClient().PostAsync("http://127.0.0.1:8800/ecs.system", new StringContent("{\"COMMAND\":\"VERSION\"}"));
+            Assert.Equal("1.7.1.0", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["version"]);
         }
 
         [Fact]
