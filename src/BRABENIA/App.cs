@@ -72,7 +72,8 @@ namespace BRABENIA
         /// </summary>
         public static void Init()
         {
-            // A failure in any step skips all later steps, and Init still returns normally.
+            // A failure in any step skips all later steps; it is logged, or thrown while there is
+            // no log yet.
             try
             {
                 ParameterManager.SetupStorageProvider();
@@ -101,9 +102,14 @@ namespace BRABENIA
 
                 lanlalixWtsDispatcher.TidManager.Setup();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                if (LogFile == null)
+                {
+                    throw;
+                }
+                Log.Fatal("#Error in App.Init: " + ex.Message);
+                Log.Fatal(" st: " + ex.StackTrace);
             }
         }
 
