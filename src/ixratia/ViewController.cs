@@ -112,7 +112,7 @@ public class ViewController : NSViewController
 					imgName = "lanlalix_accessing";
 					// The active_n text is used as a format string, and its {0} placeholder is
 					// filled with a count.
-					statusText = String.Format(LanlalixLanguageManager.GetLangText("status", "active_n"), SessionManager.__sessionManager._sessionList.Count);
+					statusText = String.Format(LanlalixLanguageManager.GetLangText("status", "active_n"), lanlalixSessionCount);
 					break;
 			}
 			imageStatus.Image = NSImage.ImageNamed(imgName);
