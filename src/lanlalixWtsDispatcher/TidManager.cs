@@ -219,7 +219,7 @@ namespace lanlalixWtsDispatcher
 				tidMode._tid="none";
 			}
 
-			App.Log.Info (string.Format("TidManager.GetTidMode(tidMode={0}) - Stop", tidMode));
+			App.Log.Info (string.Format("TidManager.GetTidMode(tid={0}, status={1}) - Stop", tidMode._tid, tidMode._status));
 
 			return tidMode;
 		}
