@@ -382,9 +382,9 @@ namespace BRABENIA
 
             ret += val.ToString("x");
 
-            if (ret.Length == 1)
+            if (val < 0x10)
             {
-                ret = "0" + ret;
+                ret = ret.Insert(ret.Length - 1, "0");
             }
 
             return ret;
