@@ -145,6 +145,7 @@ namespace syroTra
                     try {
                         __lanObjList.Add( new LanguageObj(fileEntry) );
                     } catch(Exception ex) {
+                        Log.Error($"#Error reading language file {fileEntry}: {ex.Message}");
                     }
                 }                
             }
