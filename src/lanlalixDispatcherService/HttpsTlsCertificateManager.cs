@@ -267,6 +267,7 @@ namespace lanlalixDispatcherService
                                 tlsCertStatusInfo       = "error setting up certificate";
                                 if (lastCertFileData.Length != 0) {
                                     File.WriteAllBytes(TlsCertificateFilePath, lastCertFileData.Data);
+                                    _localCertFileDataRaw = lastCertFileData;
                                 }
                             }
 

@@ -43,6 +43,9 @@ namespace ixratia.Tests
 
                 TheProgram.TransferFile = Encoding.ASCII.GetBytes("no transfer file");
                 WaitForCheckStatus(HttpsTlsCertificateManager.TlsCertStatus.ErrorSetup);
+                string firstCheck = ParameterManager.TlsCertLastCheckDateTime;
+                TheProgram.WaitFor(() => ParameterManager.TlsCertLastCheckDateTime != firstCheck, "the next check");
+                WaitForCheckStatus(HttpsTlsCertificateManager.TlsCertStatus.ErrorSetup);
                 Assert.Equal(newCert.Thumbprint, TheProgram.ServedCertificate().Thumbprint);
                 Assert.Equal(newFile, File.ReadAllBytes(HttpsTlsCertificateManager.Instance.TlsCertificateFilePath));
             }
