@@ -37,7 +37,7 @@ namespace ixratia.Tests
             try
             {
                 WaitForCheckStatus(HttpsTlsCertificateManager.TlsCertStatus.OK);
-                Assert.Equal("ok", ParameterManager.TlsCertLastCheckStatusInfo);
+                TheProgram.WaitFor(() => ParameterManager.TlsCertLastCheckStatusInfo == "ok", "TlsCertLastCheckStatusInfo ok");
                 Assert.Equal(newCert.Thumbprint, TheProgram.ServedCertificate().Thumbprint);
                 Assert.Equal(newFile, File.ReadAllBytes(HttpsTlsCertificateManager.Instance.TlsCertificateFilePath));
 
