@@ -187,7 +187,15 @@ namespace lanlalixDispatcherService
             }
             App.Log.Info(string.Format("http status: {0}", context.Response.StatusCode));
             App.Log.Info("-------------------------------------------------------");
-            context.Response.OutputStream.Close();
+            try
+            {
+                context.Response.OutputStream.Close();
+            }
+            catch (ObjectDisposedException)
+            {
+                // Stop closed the listener, and with it this response, while it was answered
+                App.Log.Info("Response closed by stopping the HTTP Server");
+            }
 	    }
 
         public X509Certificate2 GetServerCert()
