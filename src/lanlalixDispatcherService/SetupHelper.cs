@@ -12,11 +12,8 @@ namespace lanlalixDispatcherService
 
         public static bool SetupLanlalix()
         {
-            bool    result      = false;
-
             // Non-short-circuit | makes both steps run even when the first one succeeds.
-            return  result |
-                    InstallModifyHosts() |
+            return  InstallModifyHosts() |
                     SetupMacOsIniFile();
         }
 
@@ -41,8 +38,8 @@ namespace lanlalixDispatcherService
                     System.IO.Directory.CreateDirectory(ParameterManager.GetLanlalixDataDir());
                     System.IO.Directory.CreateDirectory(ParameterManager.GetDaltavikSctLogDir());
 
-                    ParameterManager.SetLanguageID("de");
-                    ParameterManager.SetParamInt(ParameterManager.StorageType.System, "LogLevel", 65535);
+                    ParameterManager.SetLanguageID(ParameterManager.REG_ENT_LANGUAGE_ID_DEF);
+                    ParameterManager.SetParamInt(ParameterManager.StorageType.System, ParameterManager.REG_ENT_LOG_LEVEL, ParameterManager.REG_ENT_LOG_LEVEL_DEF_SYSTEM);
 
                     // Set last so a failure while creating folders or writing defaults leaves
                     // setup to be repeated.
@@ -62,19 +59,19 @@ namespace lanlalixDispatcherService
         {
             Log.Info("Starting SetupHelper.RemoveAssignedSslCert()");
 
-            var narshProcess                        = new System.Diagnostics.Process();
+            var netshProcess                        = new System.Diagnostics.Process();
             bool result                             = false;
 
             try
             {
-                narshProcess.StartInfo.UseShellExecute        = false;
-                narshProcess.StartInfo.RedirectStandardOutput = true;
-                narshProcess.StartInfo.FileName               = "netsh.exe";
-                narshProcess.StartInfo.Arguments              = "http delete sslcert ipport=127.0.0.1:8801";
-                narshProcess.Start();
+                netshProcess.StartInfo.UseShellExecute        = false;
+                netshProcess.StartInfo.RedirectStandardOutput = true;
+                netshProcess.StartInfo.FileName               = "netsh.exe";
+                netshProcess.StartInfo.Arguments              = "http delete sslcert ipport=127.0.0.1:8801";
+                netshProcess.Start();
 
-                string res                              = narshProcess.StandardOutput.ReadToEnd();
-                narshProcess.WaitForExit();
+                string res                              = netshProcess.StandardOutput.ReadToEnd();
+                netshProcess.WaitForExit();
 
                 Log.Info(res);
                 result                                  = true;
