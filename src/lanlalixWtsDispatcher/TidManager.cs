@@ -14,7 +14,7 @@ namespace lanlalixWtsDispatcher
 			public int _status;
 			public TidMode()
 			{
-				_status=-51;
+				_status=(int)LanlalixException.EReason.TidNoActiveStations;
 				_tid="multiple";
 			}
 			
@@ -194,12 +194,12 @@ namespace lanlalixWtsDispatcher
 					}
 					else
 					{
-						tidMode._status=-52;
+						tidMode._status=(int)LanlalixException.EReason.TidNoActiveConsole;
 					}
 				}
 				else
 				{
-					tidMode._status=-52;
+					tidMode._status=(int)LanlalixException.EReason.TidNoActiveConsole;
 				}
 			}
 			else if(numAll==1 && numNormal==0)

@@ -117,7 +117,7 @@ namespace syroTra
             else
             {
                 dynamic resData = new JObject();
-                resData.status = -18;
+                resData.status = (int)LanlalixException.EReason.UnknownProvider;
                 response = resData.ToString();
             }
 
