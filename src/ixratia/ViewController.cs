@@ -153,8 +153,7 @@ public class ViewController : NSViewController
 		int n = 0;
 		foreach (LanguageObj l in langList)
 		{
-			NSString langNSString1 = new NSString(l.language);
-			comboLanguage.Add(langNSString1);
+			comboLanguage.Add(new NSString(l.language));
 			// The selection compares display names exactly, which is case-sensitive, unlike the id
 			// match above.
 			if (l.language == actLang.language)
@@ -201,7 +200,7 @@ public class ViewController : NSViewController
 	private void onButtonSystemInfoClicked(NSObject sender)
 	{
 		// Opens the local system-information page on loopback port 8800.
-		BrabeniaTools.OpenBrowser("http://127.0.0.1:8800");
+		BrabeniaTools.OpenBrowser(ParameterManager.URL_SYSINFO);
 	}
 
 	[Export("onComboLanguageChanged:")]

@@ -12,7 +12,7 @@ namespace syroTra
         public const string LANLALIX_VERSION = "1.7.1.0";
 
         /// <summary>
-        /// Local endpoint constant; it is not read anywhere in this class.
+        /// The system-information page, which the window's button opens.
         /// </summary>
         public const string URL_SYSINFO = "http://127.0.0.1:8800";
 
