@@ -147,8 +147,7 @@ namespace BRABENIA
             {
                 string daltavikSctLogDir = ParameterManager.GetDaltavikSctLogDir();
                 System.IO.Directory.CreateDirectory(daltavikSctLogDir);
-                string defaultName = daltavikSctLogDir + "lanlalixService.log";
-                logFile = defaultName;
+                logFile = daltavikSctLogDir + "lanlalixService.log";
             }
             // Bit 31 of the stored level is passed on as a separate flag, and the full value is
             // also passed as the level.
