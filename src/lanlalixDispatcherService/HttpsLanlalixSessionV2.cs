@@ -324,9 +324,9 @@ namespace lanlalixDispatcherService
             try
             {
                 App.Log.Debug("Try to setup context (1)...");
-                SslContext context1 = new SslContext(SslProtocols.Tls12, _x509Certificate2);
+                SslContext context = new SslContext(SslProtocols.Tls12, _x509Certificate2);
                 App.Log.Debug("Try to setup https server...");
-                _httpsServer = new HttpsServerLanlalixV2(this, context1, IPAddress.Any, (int)_httpsPort);
+                _httpsServer = new HttpsServerLanlalixV2(this, context, IPAddress.Any, (int)_httpsPort);
 
                 if (isRunning || forceStart)
                 {

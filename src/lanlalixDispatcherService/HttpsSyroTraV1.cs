@@ -132,7 +132,6 @@ namespace lanlalixDispatcherService
             try
             {
                 App.Log.Info("-------------------------------------------------------");
-                ASCIIEncoding encoder = new ASCIIEncoding();
                 UTF8Encoding encoderUTF = new UTF8Encoding();
 
                 context = (HttpListenerContext)contextInp;

@@ -379,7 +379,6 @@ namespace lanlalixDispatcherService
         {
             BRABENIA.App.Log.Debug("HttpsTlsCertificateManager.GetCertDataFromTransferFile () - Start");
             BRABENIA.MemBlock   cert            = new BRABENIA.MemBlock();
-            int             dataZipFileSize = fileRawData.Length;
 
 
             try {

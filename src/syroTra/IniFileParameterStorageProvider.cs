@@ -123,9 +123,9 @@ namespace syroTra
                         }
 
 
-                        string  dicKey  = string.Format("{0}", parts[0].Trim().ToLower());
+                        string  dicKey  = parts[0].Trim().ToLower();
                         try {
-                            _valueDict.Add(dicKey.ToLower(), valueObj);
+                            _valueDict.Add(dicKey, valueObj);
                         } catch (Exception ex) {
                              Log.Error( $"#Error reading tag={dicKey}, in{_filePath}" );
                         }
