@@ -200,5 +200,4 @@ namespace syroTra
             Unknown = -1, /* Unbekannter Fehler */
         }
     }
-    ;
 }
